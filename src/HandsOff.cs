@@ -7,6 +7,8 @@ using LabFusion.Player;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(HandsOffPrototype.HandsOff), "Hands Off", "1.0.0", "syrazo_7")]
+
 namespace HandsOffPrototype;
 
 public sealed class HandsOff : MelonMod
